@@ -1013,7 +1013,7 @@ namespace ShelterFromThe27thOfMarch
                 light.shadows = LightShadows.Soft;
                 return light;
             }
-            internal static void Arrive() { }
+            internal static void Arrive() => Put(Arrival, Quaternion.identity);
 
             internal static void Put(Vector3 at, Quaternion rot)
             {

@@ -1,0 +1,59 @@
+// The start: plays one visit to the shelter with the game and its mod loader stood in for by World.
+using System;
+using Example;
+using ShelterFromThe27thOfMarch;
+using UnityEngine;
+
+World.Level();
+void Show(string step) => Console.WriteLine(
+    $"-- {step}: item info \"{ItemInfoUI.instance.Shown}\", player at {World.Player.transform.position}, " +
+    $"health {World.Player.playerHealth.health}, monsters out {EnemyDirector.instance.enemiesSpawned.Count - 1}");
+
+World.Frame();
+LevelGenerator.Instance.GenerateDone();
+World.Frame();
+Show("level generated");
+if (!Shelter.current)
+{
+    ChatManager.instance.chatMessage = "/shelter";
+    ChatManager.instance.MessageSend();
+    World.Frame();
+    Show("typed /shelter");
+}
+
+Shelter.current.GetComponent<PhysGrabObject>().grabbedLocal = true;
+World.Frame();
+Show("grabbed the door");
+World.Frame(InputKey.Grab);
+Shelter.current.GetComponent<PhysGrabObject>().grabbedLocal = false;
+World.Wait(1f);
+Show("pressed Grab");
+
+World.Wait(Plugin.ShelterSafeSeconds.Value + 2f);
+Show($"stayed {Plugin.ShelterSafeSeconds.Value + 2f:0} s");
+
+foreach (var swing in Swing.All)
+{
+    var at = swing.Parts[0].transform.TransformPoint(((BoxCollider)swing.Parts[0]).center);
+    // Stand 1.2 m out from the door, toward the middle of the room, and look at it.
+    var stand = at + (new Vector3(0f, at.y, 0f) - at).normalized * 1.2f;
+    World.Player.transform.position = new Vector3(stand.x, at.y - 1.5f, stand.z);
+    World.Look(at);
+    World.Frame(InputKey.Info);
+    for (int i = 0; i < 30; i++)
+    {
+        World.Eye.transform.rotation = Quaternion.Euler(0f, 3f, 0f) * World.Eye.transform.rotation;
+        World.Frame();
+    }
+    SemiFunc.Held.Clear();
+    Show($"swung a locker door to {swing.transform.rotation.eulerAngles.y:0} degrees");
+    break;
+}
+
+var exit = Resources.FindObjectsOfTypeAll<ExitDoor>()[^1];
+exit.GetComponent<PhysGrabObject>().grabbedLocal = true;
+World.Frame();
+Show("grabbed the exit door");
+World.Frame(InputKey.Interact);
+World.Wait(2f);
+Show("pressed Interact");
