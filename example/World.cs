@@ -42,10 +42,12 @@ public static class World
 
         var module = new GameObject("Module Storage");
         module.transform.SetParent(prefabs.transform, false);
-        Box("Metal Storage Shelf", module.transform, new Vector3(-3f, 0f, 0f), new Vector3(1.2f, 2f, 0.5f));
+        var rust = new Texture2D(2, 2);
+        rust.SetPixels32([new(255, 0, 0, 255), new(200, 60, 20, 255), new(255, 0, 0, 255), new(90, 40, 30, 255)]);
+        Box("Metal Storage Shelf", module.transform, new Vector3(-3f, 0f, 0f), new Vector3(1.2f, 2f, 0.5f)).GetComponent<Renderer>().sharedMaterial.mainTexture = rust;
         Box("Barrel", module.transform, new Vector3(3f, 0f, 0f), new Vector3(0.6f, 0.9f, 0.6f));
-        Box("Wooden Pallet", module.transform, new Vector3(5f, 0f, 0f), new Vector3(1.2f, 0.15f, 1f));
-        Box("Bed", module.transform, new Vector3(7f, 0f, 0f), new Vector3(1f, 0.5f, 2f));
+        Box("Wooden Pallet", module.transform, new Vector3(5f, 0f, 0f), new Vector3(2.5f, 0.15f, 1f));
+        Box("Bed", module.transform, new Vector3(8f, 0f, 0f), new Vector3(2.2f, 0.6f, 2.4f));
         Locker(module.transform);
         Resources.Table[Module] = module;
         var level = ScriptableObject.CreateInstance<Level>();
@@ -150,7 +152,7 @@ public static class World
     }
 
     /// <summary>A box with its foot at the given spot: a mesh, a grey material and a solid collider.</summary>
-    static GameObject Box(string name, Transform parent, Vector3 foot, Vector3 size, Vector3? offset = null)
+    public static GameObject Box(string name, Transform parent, Vector3 foot, Vector3 size, Vector3? offset = null)
     {
         var g = new GameObject(name);
         g.transform.SetParent(parent, false);
@@ -182,10 +184,10 @@ public static class World
         left.AddComponent<PhotonView>();
         left.AddComponent<Rigidbody>();
         left.AddComponent<PhysGrabObject>();
-        Hinge(left, 0f, 100f);
+        Hinge(left, -100f, 0f);
         var right = Box("Door", locker.transform, new Vector3(0.5f, 0.05f, 0.27f), new Vector3(0.5f, 1.9f, 0.03f), new Vector3(-0.25f, 0.95f, 0f));
         right.AddComponent<Rigidbody>();
-        Hinge(right, -110f, 0f);
+        Hinge(right, 0f, 110f);
     }
 
     static void Hinge(GameObject door, float min, float max)

@@ -26,7 +26,7 @@ public static class SemiFunc
     public static string InputDisplayReplaceTags(string text, string prefix, string suffix) =>
         Regex.Replace(text, @"\[(\w+)\]", m => prefix + KeyNames[m.Groups[1].Value] + suffix);
 
-    public static List<PlayerAvatar> PlayerGetList() => PlayerAvatar.all.Where(p => p).ToList();
+    public static List<PlayerAvatar> PlayerGetList() => PlayerAvatar.list.Where(p => p).ToList();
     public static PlayerAvatar PlayerAvatarGetFromPhotonID(int id) =>
         PlayerGetList().FirstOrDefault(p => p.photonView && p.photonView.ViewID == id);
 
@@ -46,14 +46,14 @@ public static class SemiFunc
 public class PlayerAvatar : MonoBehaviour
 {
     public static PlayerAvatar instance;
-    internal static readonly List<PlayerAvatar> all = new();
+    internal static readonly List<PlayerAvatar> list = new();
     public PhotonView photonView;
     public PlayerHealth playerHealth;
     public Rigidbody rb;
     public bool isDisabled, deadSet;
 
-    void Awake() => all.Add(this);
-    void OnDestroy() => all.Remove(this);
+    void Awake() => list.Add(this);
+    void OnDestroy() => list.Remove(this);
 
     public void Spawn(Vector3 position, Quaternion rotation, bool fromHost) => transform.SetPositionAndRotation(position, rotation);
 }
