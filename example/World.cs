@@ -59,6 +59,8 @@ public static class World
         Enemy("Stalker", tier2);
         Enemy("Brute", tier2);
         Enemy("Hunter", tier3);
+        // The same kind can stand in both tiers.
+        Enemy("Hunter", tier2);
 
         // As BepInEx does: the plug-in on a kept object, its settings read on Awake.
         var manager = new GameObject("BepInEx_Manager");

@@ -12,8 +12,6 @@ namespace Tests;
 /// <summary>One test a job, from its start through the plug-in as the game joins it.</summary>
 public class Jobs : Play
 {
-    static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 2e-3f, $"{actual} is not {expected}");
-
     [Fact]
     public void Load_ReadsTheSettingsPatchesAndRegistersBothDoors()
     {

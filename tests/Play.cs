@@ -32,6 +32,8 @@ public abstract class Play
     protected static string Shown => ItemInfoUI.instance.Shown;
     protected static int Out => EnemyDirector.instance.enemiesSpawned.Count - 1;
 
+    protected static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 2e-3f, $"{actual} is not {expected}");
+
     private protected static Shelter PlaceDoor()
     {
         ChatManager.instance.chatMessage = "/shelter";
