@@ -368,11 +368,10 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random r = new();
+        static readonly System.Random r = new();
         public static float value => (float)r.NextDouble();
         public static float Range(float min, float max) => min + value * (max - min);
         public static int Range(int min, int max) => max > min ? r.Next(min, max) : min;
-        public static void InitState(int seed) => r = new System.Random(seed);
     }
 
     public class ScriptableObject : Object

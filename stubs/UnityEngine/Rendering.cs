@@ -52,7 +52,7 @@ namespace UnityEngine
         public static Shader Find(string name) => all.OfType<Shader>().FirstOrDefault(s => s.name == name) ?? new Shader { name = name };
     }
 
-    public enum MaterialGlobalIlluminationFlags { None, RealtimeEmissive, BakedEmissive, EmissiveIsBlack = 4 }
+    public enum MaterialGlobalIlluminationFlags { None }
 
     // Properties are known by name once set.
     public class Material : Object
@@ -78,7 +78,6 @@ namespace UnityEngine
 
         public bool HasProperty(string n) => props.ContainsKey(n);
         public void SetFloat(string n, float v) => props[n] = v;
-        public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public void SetInt(string n, int v) => props[n] = (float)v;
         public void SetColor(string n, Color c) => props[n] = c;
         public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : default;
@@ -88,9 +87,7 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out var v) ? v : "";
     }
 
     public enum TextureFormat { RGBA32 = 4, DXT1 = 10, DXT5 = 12 }
