@@ -19,6 +19,8 @@ if (!Shelter.current)
     ChatManager.instance.MessageSend();
     World.Frame();
     Show("typed /shelter");
+    // The door's prompt yields to that message while it shows.
+    World.Wait(4f);
 }
 
 Shelter.current.GetComponent<PhysGrabObject>().grabbedLocal = true;
