@@ -16,11 +16,10 @@ namespace UnityEngine
     {
         public Vector3 center, size = Vector3.one;
 
-        internal IEnumerable<Vector3> Corners()
-        {
-            for (int i = 0; i < 8; i++)
-                yield return transform.TransformPoint(center + Vector3.Scale(size / 2f, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
-        }
+        // The signs of corner i of a box, from its three low bits.
+        internal static Vector3 Corner(int i) => new((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1);
+
+        internal IEnumerable<Vector3> Corners() => Enumerable.Range(0, 8).Select(i => transform.TransformPoint(center + Vector3.Scale(size / 2f, Corner(i))));
     }
 
     public class Rigidbody : Component
@@ -97,7 +96,7 @@ namespace UnityEngine
                 foreach (var p in ps) b.Encapsulate(p);
                 return b;
             }
-            var query = Around(Enumerable.Range(0, 8).Select(i => center + orientation * Vector3.Scale(halfExtents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+            var query = Around(Enumerable.Range(0, 8).Select(i => center + orientation * Vector3.Scale(halfExtents, BoxCollider.Corner(i))));
             return Boxes(q).Where(c => Around(c.Corners()).Intersects(query)).ToArray<Collider>();
         }
     }
