@@ -26,11 +26,11 @@ if (!Shelter.current)
 Shelter.current.GetComponent<PhysGrabObject>().grabbedLocal = true;
 World.Frame();
 Show("grabbed the door");
-World.Frame(InputKey.Grab);
+World.Frame(InputKey.Interact);
 SemiFunc.Held.Clear();
 Shelter.current.GetComponent<PhysGrabObject>().grabbedLocal = false;
 World.Wait(1f);
-Show("pressed Grab");
+Show("pressed Interact");
 
 World.Wait(Plugin.ShelterSafeSeconds.Value + 2f);
 Show($"stayed {Plugin.ShelterSafeSeconds.Value + 2f:0} s");

@@ -97,7 +97,7 @@ internal static class Decal {
       foreach (float v in new float[] { 0f, 1f }) {
         verts.Add(foot + n * bulge + Vector3.up * (height + (v - 0.5f) * size));
         norms.Add(n);
-        uvs.Add(new Vector2(1f - t, v));
+        uvs.Add(new Vector2(t, v));
       }
     }
     for (int i = 0; i < seg; i++) {

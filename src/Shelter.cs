@@ -399,7 +399,7 @@ namespace ShelterFromThe27thOfMarch
                 ItemInfoUI.instance.ItemInfoText(null, Prompt("Enter"), false);
 
             // lastAsk limits requests to one a second. Already being inside blocks entering again.
-            if (alive && grab && grab.grabbedLocal && SemiFunc.InputDown(InputKey.Grab)
+            if (alive && grab && grab.grabbedLocal && SemiFunc.InputDown(InputKey.Interact)
                 && Time.time - lastAsk > 1f && !inside.Contains(id))
             {
                 lastAsk = Time.time;

@@ -61,7 +61,7 @@ public class Jobs : Play
     }
 
     [Fact]
-    public void Enter_GrabbingShowsThePromptAndGrabTakesThePlayerIntoTheBuiltRoom()
+    public void Enter_GrabbingShowsThePromptAndInteractTakesThePlayerIntoTheBuiltRoom()
     {
         var door = PlaceDoor();
         var ambient = RenderSettings.ambientLight;
@@ -71,7 +71,7 @@ public class Jobs : Play
         World.Wait(4f);
         Grab(door);
         Assert.Equal("Enter <color=#FFFFFF>[<u><b>E</b></u>]</color>", Shown);
-        Grab(door, InputKey.Grab);
+        Grab(door, InputKey.Interact);
         Assert.True(Shelter.LocalInside);
         Assert.Equal(1100.1f, At.y, 3);
         Assert.Equal("The safest place on Earth.", Shown);
@@ -84,6 +84,9 @@ public class Jobs : Play
         Assert.Equal(2, Room.GetComponentsInChildren<Light>().Count(l => l.type == LightType.Spot && l.cookie));
         Assert.Equal(2, Room.GetComponentsInChildren<Renderer>().Count(r => r.name == "Window"));
         Assert.True(Room.GetComponentsInChildren<MeshFilter>().Count(f => f.name == "Blood") > 50);
+        // Seen from outside, a pillar decal's u runs to the viewer's right, so its texture isn't mirrored.
+        var pillar = Room.GetComponentsInChildren<MeshFilter>().First(f => f.sharedMesh.name == "Pillar Decal").sharedMesh;
+        Assert.True((pillar.uv[2].x - pillar.uv[0].x) * Vector3.Dot(pillar.vertices[2] - pillar.vertices[0], Vector3.Cross(Vector3.up, -pillar.normals[0])) > 0f);
         Assert.Contains(Room.GetComponentsInChildren<AudioSource>(), a => a.loop && a.isPlaying);
         Assert.Contains(Room.GetComponentsInChildren<Transform>(), t => t.name == "Bed");
         World.Wait(0.2f);
@@ -222,7 +225,7 @@ public class Jobs : Play
     {
         var door = PlaceDoor();
         Assert.Same(Me, SemiFunc.PlayerGetNearestPlayerAvatarWithinRange(4f, new Vector3(0f, 0f, 14f)));
-        Grab(door, InputKey.Grab);
+        Grab(door, InputKey.Interact);
         Assert.Same(Me, SemiFunc.PlayerGetNearestPlayerAvatarWithinRange(1.2f, door.transform.position + door.transform.forward));
         Assert.Null(SemiFunc.PlayerGetNearestPlayerAvatarWithinRange(5f, At));
     }

@@ -61,7 +61,7 @@ public abstract class Play
     private protected static Shelter Enter()
     {
         var door = PlaceDoor();
-        Grab(door, InputKey.Grab);
+        Grab(door, InputKey.Interact);
         World.Frame();
         return door;
     }

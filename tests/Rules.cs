@@ -105,18 +105,18 @@ public class Rules : Play
         door.ExitRPC(id);
         Assert.Equal(new Vector3(0f, 0f, 17f), At);
         Me.deadSet = true;
-        Grab(door, InputKey.Grab);
+        Grab(door, InputKey.Interact);
         Me.deadSet = false;
         Me.isDisabled = true;
         door.EnterRPC(id);
         Assert.False(Shelter.AnyoneInside);
         Me.isDisabled = false;
-        Grab(door, InputKey.Grab);
+        Grab(door, InputKey.Interact);
         Assert.True(Shelter.LocalInside);
         Me.transform.position += Vector3.right;
         var there = At;
         door.EnterRPC(id);
-        Grab(door, InputKey.Grab);
+        Grab(door, InputKey.Interact);
         Assert.Equal(there, At);
     }
 
