@@ -107,8 +107,8 @@ namespace ShelterFromThe27thOfMarch
             Decal.Flat(door, Mark, new Vector3(0f, DoorH - 0.92f, 0.1215f), Vector3.forward, 0.27f, 0f);
             Decal.Flat(door, "shelter_blood2", new Vector3(0.28f, 0.92f, 0.1125f), Vector3.forward, 0.45f, 20f);
             Decal.Flat(door, "shelter_blood0", new Vector3(-0.24f, 0.58f, 0.1127f), Vector3.forward, 0.34f, -60f);
-            Decal.Flat(door, "shelter_blood4", new Vector3(0.22f, DoorD, 0.1129f), Vector3.forward, 0.30f, 160f);
-            Decal.Flat(door, "shelter_blood3", new Vector3(0.64f, 1.32f, 0.1425f), Vector3.forward, DoorD, 80f);
+            Decal.Flat(door, "shelter_blood4", new Vector3(0.22f, 0.2f, 0.1129f), Vector3.forward, 0.30f, 160f);
+            Decal.Flat(door, "shelter_blood3", new Vector3(0.64f, 1.32f, 0.1425f), Vector3.forward, 0.2f, 80f);
         }
 
         internal static void LevelReady()
@@ -373,8 +373,8 @@ namespace ShelterFromThe27thOfMarch
             // The host keeps the door pinned where it was placed.
             if (SemiFunc.IsMasterClientOrSingleplayer() && grab)
             {
-                grab.OverrideKinematic(DoorD);
-                grab.OverrideIndestructible(DoorD);
+                grab.OverrideKinematic(0.2f);
+                grab.OverrideIndestructible(0.2f);
 
                 if (grab.rb && !grab.rb.isKinematic)
                 {
@@ -803,7 +803,7 @@ namespace ShelterFromThe27thOfMarch
                 // Two lit windows, each with a spot light shining in through its panes.
                 foreach (float x in new[] { -2.5f, 2.5f })
                 {
-                    Window(new Vector3(x, 2.3f, -4.975f), new Vector2(DoorW, 2.4f));
+                    Window(new Vector3(x, 2.3f, -4.975f), new Vector2(1.5f, 2.4f));
 
                     Light lamp = Lamp(new Vector3(x, 2.5f, -4.8f), new Color(0.82f, 0.88f, 1f), 3.2f, 16f);
                     lamp.type = LightType.Spot;
@@ -837,7 +837,7 @@ namespace ShelterFromThe27thOfMarch
                 Material glass = new Material(Shader.Find("Standard")) { name = "Shelter Window" };
                 glass.color = new Color(0.85f, 0.9f, 0.95f);
                 glass.EnableKeyword("_EMISSION");
-                glass.SetColor("_EmissionColor", new Color(0.85f, 0.9f, 1f) * PillarX);
+                glass.SetColor("_EmissionColor", new Color(0.85f, 0.9f, 1f) * 1.6f);
                 glass.globalIlluminationFlags = MaterialGlobalIlluminationFlags.None;
                 pane.GetComponent<Renderer>().sharedMaterial = glass;
 
@@ -978,13 +978,13 @@ namespace ShelterFromThe27thOfMarch
                                 R(0f, 360f)); break;
                         default:
                             // On the door wall, kept clear of the middle.
-                            float ax = Mathf.Abs(along) < 1.1f ? Mathf.Sign(along + 0.01f) * R(1.1f, PillarX) : along;
+                            float ax = Mathf.Abs(along) < 1.1f ? Mathf.Sign(along + 0.01f) * R(1.1f, 1.6f) : along;
                             Decal.Flat(room, name, new Vector3(ax, Mathf.Min(h, 1f), -4.995f), Vector3.forward, size,
                                 R(0f, 360f)); break;
                     }
                 }
                 Decal.OnPillar(room, "shelter_blood2", new Vector3(-PillarX, 0, 0.8f), 0.55f, 120f, 0.90f, 0.30f);
-                Decal.OnPillar(room, "shelter_blood4", new Vector3(PillarX, 0, 0.8f), 0.55f, -40f, DoorW, 0.25f);
+                Decal.OnPillar(room, "shelter_blood4", new Vector3(PillarX, 0, 0.8f), 0.55f, -40f, 1.5f, 0.25f);
                 foreach (Vector4 a in new[] { new Vector4(0.25f, 0.55f, 0.75f, 2), new Vector4(0.6f, 1.25f, 0.6f, 0),
                     new Vector4(-1.2f, 0.45f, 0.5f, 4), new Vector4(2.2f, 0.5f, 0.55f, 1),
                     new Vector4(-0.85f, 0.25f, 0.35f, 3) })
@@ -994,7 +994,7 @@ namespace ShelterFromThe27thOfMarch
                 // A dozen marks round the two pillars, alternating between them.
                 for (int i = 0; i < 12; i++)
                     Decal.OnPillar(room, "shelter_blood" + rnd.Next(5),
-                        new Vector3(i % 2 == 0 ? PillarX : -PillarX, 0, (i % 2 == 0 ? 0.8f : 0.8f)),
+                        new Vector3(i % 2 == 0 ? PillarX : -PillarX, 0, 0.8f),
                         0.555f + i * 0.0015f, R(-180f, 180f), R(0.4f, 2.8f), R(0.4f, 1.1f));
                 Decal.OnPillar(room, "shelter_blood0", new Vector3(-PillarX, 0, 0.8f), 0.55f, -150f, 1.7f, 0.55f);
                 Decal.OnPillar(room, "shelter_blood3", new Vector3(PillarX, 0, 0.8f), 0.55f, 160f, 2.4f, 0.7f);
@@ -1056,7 +1056,7 @@ namespace ShelterFromThe27thOfMarch
             if (ctrl) ctrl.EnergyCurrent = Mathf.Min(ctrl.EnergyStart, ctrl.EnergyCurrent + 4f * Time.deltaTime);
 
             // Anyone who has dropped out of the room is put back at the arrival spot.
-            if (Time.time - enteredAt > DoorW
+            if (Time.time - enteredAt > 1.5f
                 && me.transform.position.y < Origin.y - 4f)
             {
                 Room.Put(Arrival, Quaternion.identity);
