@@ -30,14 +30,14 @@ internal class ExitDoor : MonoBehaviour {
         transform.SetPositionAndRotation(anchor, anchorRot);
       }
     }
-    var item = PlayerAvatar.instance;
-    if (!grab || !grab.grabbedLocal || !item || !item.photonView || item.isDisabled || !Shelter.LocalInside) return;
+    var me = PlayerAvatar.instance;
+    if (!grab || !grab.grabbedLocal || !me || !me.photonView || me.isDisabled || !Shelter.LocalInside) return;
     // Yields to any message Tell is showing.
     if (ItemInfoUI.instance && Tell.ShowingNow == null) {
       ItemInfoUI.instance.ItemInfoText(null, Shelter.Prompt("Exit"), false);
     }
     if (SemiFunc.InputDown(InputKey.Interact) && Shelter.current) {
-      Shelter.current.AskExit(item.photonView.ViewID);
+      Shelter.current.AskExit(me.photonView.ViewID);
     }
   }
 }

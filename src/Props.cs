@@ -50,7 +50,7 @@ internal static class Props
     private static readonly Dictionary<string, GameObject> found = new();
 
     /// <summary>Door copies registered as network prefabs, per found prop: the hinge's path inside the prop, the prefab, and the copy's scale.</summary>
-    private static readonly Dictionary<string, List<(string path, PrefabRef prefab, Vector3 align)>> doors = new();
+    private static readonly Dictionary<string, List<(string path, PrefabRef prefab, Vector3 scale)>> doors = new();
 
     /// <summary>Search the levels' module prefabs for the planned props, then register network door copies for them. A Furnish call made meanwhile runs at the end.</summary>
     internal static IEnumerator Find()
@@ -211,14 +211,14 @@ internal static class Props
                 var copies = new List<(Transform pivot, PrefabRef prefab, Vector3 scale)>();
                 if (doors.TryGetValue(src.name, out var dl))
                 {
-                    foreach (var (path, prefab, align) in dl)
+                    foreach (var (path, prefab, scale) in dl)
                     {
                         // The path is relative to the prop's root and the clone keeps its
                         // children's names; where two siblings share a name, the first is found.
                         var tr = go.transform.Find(path);
                         if (tr)
                         {
-                            copies.Add((tr, prefab, align));
+                            copies.Add((tr, prefab, scale));
                         }
                     }
                 }
@@ -258,10 +258,10 @@ internal static class Props
                 var box = Place(Strip(go), room, wall, along, maxW, maxD, snug, placed, front);
                 {
                     placed.Add((wall, box));
-                    foreach (var (door, prefab, align) in copies)
+                    foreach (var (door, prefab, scale) in copies)
                     {
                         // only where the door's scale still matches the registered copy's
-                        if ((door.lossyScale - align).sqrMagnitude > 4e-4f)
+                        if ((door.lossyScale - scale).sqrMagnitude > 4e-4f)
                         {
                             continue;
                         }
@@ -494,10 +494,10 @@ internal static class Props
         var rw = lengthwise ? b.size.z : b.size.x;
         var rd = lengthwise ? b.size.x : b.size.z;
         // Only shrinks. A width of 3 with a maxW of 2 scales by 0.67.
-        var s2 = Mathf.Min(1f, Mathf.Min(maxW / rw, maxD / rd));
-        if (s2 < 1f)
+        var shrink = Mathf.Min(1f, Mathf.Min(maxW / rw, maxD / rd));
+        if (shrink < 1f)
         {
-            t.localScale *= s2;
+            t.localScale *= shrink;
             b = Bounds(go, room);
         }
         // against the wall at 'along'; then out of the room's small colliders; snug pieces against the earlier ones on the same wall
@@ -537,7 +537,7 @@ internal static class Props
             // obstacle on the side their own position lies on.
             if (lengthwise)
             {
-                pos.z = cb.center.z > pos.z ? cb.min.z - b.extents.z - 0.03f : cb.max.z + b.extents.z - -0.03f;
+                pos.z = cb.center.z > pos.z ? cb.min.z - b.extents.z - 0.03f : cb.max.z + b.extents.z + 0.03f;
             }
             else
             {

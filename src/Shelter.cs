@@ -56,7 +56,6 @@ namespace ShelterFromThe27thOfMarch
             door.AddComponent<Shelter>();
             prefab = Loot.Register(door, false);
 
-            Material _;
             // The exit door is built the same way. Its base material is not needed, because the
             // room material came from the first door.
             GameObject exit = DoorObject(PrefabName + " Exit", out _);
@@ -325,7 +324,7 @@ namespace ShelterFromThe27thOfMarch
         private PhotonView view;
         private Vector3 anchor;
         private Quaternion anchorRot;
-        private int let_out;
+        private int letOut;
 
         private void Start()
         {
@@ -516,7 +515,7 @@ namespace ShelterFromThe27thOfMarch
 
         private void Breach()
         {
-            if (let_out >= Plugin.ShelterMaxMonsters.Value || !EnemyDirector.instance) return;
+            if (letOut >= Plugin.ShelterMaxMonsters.Value || !EnemyDirector.instance) return;
 
             // Only kinds from difficulty 2 and 3 that spawn exactly one object are used. Each kind
             // is taken once, keyed by its spawn prefab name, or the setup name if that is null.
@@ -542,7 +541,7 @@ namespace ShelterFromThe27thOfMarch
 
             // The early return above keeps the cap term at 1 or more. For example, with 3 per
             // breach, a cap of 10 and 8 already out, the budget is 2.
-            int budget = Mathf.Min(Plugin.ShelterPerBreach.Value, Plugin.ShelterMaxMonsters.Value - let_out);
+            int budget = Mathf.Min(Plugin.ShelterPerBreach.Value, Plugin.ShelterMaxMonsters.Value - letOut);
             if (pool.Count > budget) pool.RemoveRange(budget, pool.Count - budget);
             StartCoroutine(LetOut(pool));
 
@@ -556,19 +555,19 @@ namespace ShelterFromThe27thOfMarch
             List<LevelPoint> points = LevelGenerator.Instance ? LevelGenerator.Instance.LevelPathPoints : null;
             if (points == null || points.Count == 0) yield break;
 
-            int before = let_out;
+            int before = letOut;
             foreach (EnemySetup setup in kinds)
             {
                 // This is checked again for each kind, because one kind can produce several
                 // enemies and use up the cap partway through a batch.
-                if (let_out >= Plugin.ShelterMaxMonsters.Value) break;
+                if (letOut >= Plugin.ShelterMaxMonsters.Value) break;
 
-                List<Vector3> room = new List<Vector3>();
+                List<Vector3> levelPlayers = new List<Vector3>();
                 // The positions of players in the level, not those up in the room, are kept 15 m
                 // clear of each new monster.
                 foreach (PlayerAvatar p in SemiFunc.PlayerGetList())
                     if (p && !p.isDisabled && p.photonView && !inside.Contains(p.photonView.ViewID))
-                        room.Add(p.transform.position);
+                        levelPlayers.Add(p.transform.position);
 
                 Vector3 at = default;
                 bool placed = false;
@@ -578,7 +577,7 @@ namespace ShelterFromThe27thOfMarch
                     if (!p) continue;
                     at = p.transform.position;
                     placed = true;
-                    foreach (Vector3 r in room) if (Vector3.Distance(r, at) < 15f) { placed = false; break; }
+                    foreach (Vector3 r in levelPlayers) if (Vector3.Distance(r, at) < 15f) { placed = false; break; }
                 }
                 // No point clear of the players: take any.
                 if (!placed)
@@ -599,7 +598,7 @@ namespace ShelterFromThe27thOfMarch
                         UnityEngine.Random.Range(0f, 360f), 0f), false);
                     // An empty or null result still counts as one, so the loop always makes
                     // progress toward the cap.
-                    let_out += made != null && made.Count > 0 ? made.Count : 1;
+                    letOut += made != null && made.Count > 0 ? made.Count : 1;
                     if (made != null && made.Count > 1)
                         Plugin.Log.LogInfo($"Shelter: {setup.name} came out as {made.Count}.");
                 }
@@ -607,12 +606,12 @@ namespace ShelterFromThe27thOfMarch
                 {
                     // Count it so a bad batch still ends.
                     Plugin.Log.LogWarning($"Shelter: {setup.name} would not come out: {e.Message}");
-                    let_out++;
+                    letOut++;
                 }
                 yield return new WaitForSeconds(0.4f);
             }
 
-            Plugin.Log.LogInfo($"Shelter from the 27th of March: the dangerous ones break out ({let_out - before} monsters, {let_out} in all).");
+            Plugin.Log.LogInfo($"Shelter from the 27th of March: the dangerous ones break out ({letOut - before} monsters, {letOut} in all).");
         }
 
         /// <summary>
@@ -791,9 +790,9 @@ namespace ShelterFromThe27thOfMarch
 
                 // This slab spans y -3 to 0 under the room floor, 8.8 by 10.8 m, as a solid base
                 // under the floor.
-                BoxCollider hearth = structure.AddComponent<BoxCollider>();
-                hearth.center = new Vector3(0f, -1.5f, 0f);
-                hearth.size = new Vector3(8.8f, 3f, 10.8f);
+                BoxCollider slab = structure.AddComponent<BoxCollider>();
+                slab.center = new Vector3(0f, -1.5f, 0f);
+                slab.size = new Vector3(8.8f, 3f, 10.8f);
 
                 // Only the host spawns the networked exit door. Every other client builds just the
                 // local geometry.
